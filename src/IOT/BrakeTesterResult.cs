@@ -1,0 +1,9 @@
+namespace BrakeCheckConnected.IOT
+{
+    /// <summary>
+    /// One result from the brake tester.
+    /// </summary>
+    public class BrakeTesterResult
+    {
+    }
+}

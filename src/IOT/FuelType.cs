@@ -1,0 +1,10 @@
+namespace BrakeCheckConnected.IOT
+{
+    public enum FuelType
+    {
+        PETROL,
+        DIESEL,
+        LPG,
+        HYBRID
+    }
+}

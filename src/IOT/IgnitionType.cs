@@ -1,0 +1,8 @@
+namespace BrakeCheckConnected.IOT
+{
+    public enum IgnitionType
+    {
+        SPARK,
+        COMPRESSION
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrakeCheckConnected.IOT
+{
+    public enum MonitorStatus
+    {
+        COMPLETE,
+        INCOMPLETE,
+        NOT_SUPPORTED
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrakeCheckConnected.IOT
+{
+    public enum OverallTestResult
+    {
+        PASS,
+        FAIL,
+        ABORTED
+    }
+}

@@ -1,0 +1,10 @@
+namespace BrakeCheckConnected.IOT
+{
+    public enum State
+    {
+        NEW,
+        CANCELLED,
+        COMPLETE,
+        UNKNOWN
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrakeCheckConnected.IOT
+{
+    public enum TestResult
+    {
+        PASS,
+        FAIL,
+        NOT_TESTED
+    }
+}

@@ -1,0 +1,8 @@
+namespace BrakeCheckConnected.IOT
+{
+    public enum TestType
+    {
+        STANDARD,
+        FAST_PASS
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrakeCheckConnected.IOT
+{
+    public enum TestTypeEnum
+    {
+        BASIC,
+        CATALYST,
+        NON_CATALYST
+    }
+}
