@@ -321,10 +321,11 @@ namespace BrakeCheckConnected
         }
 
         /// <summary>
-        /// currentSettings is assigned only by OutputFolder and must be non-null here.
+        /// Builds the settings on first use through OutputFolder, which fills currentSettings.
         /// </summary>
         public MqttClient GetMTSClient()
         {
+            _ = OutputFolder;
             var rootCertificate = X509Certificate.CreateFromCertFile(currentSettings.RootCertificatePath);
             var clientCertificate = new X509Certificate2(currentSettings.ClientCertificatePath, currentSettings.PrivateKeyPath);
 
