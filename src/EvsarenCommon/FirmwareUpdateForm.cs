@@ -541,8 +541,10 @@ namespace BrakeCheckConnected.EvsarenCommon
             target.StopPacketBridging();
             target.Close();
 
-            // Restore controls (finish update)
-            this.Invoke(new DelegateVoid(ControlsReset));
+            // Restore controls (finish update). A quiet run has its caller waiting on the UI
+            // thread in Join, so it leaves the controls alone like every other quiet step.
+            if(!updateQuietly)
+                this.Invoke(new DelegateVoid(ControlsReset));
         }
 
         /// <summary>
