@@ -93,7 +93,7 @@ namespace LorriLix.Tests
             var date = new DateTime(2026, 3, 1, 12, 30, 15, DateTimeKind.Utc);
             var proxy = new TcpListener(IPAddress.Loopback, 0);
             proxy.Start();
-            var answer = proxy.AcceptTcpClientAsync().ContinueWith(accepted =>
+            proxy.AcceptTcpClientAsync().ContinueWith(accepted =>
             {
                 using (var client = accepted.Result)
                 {
@@ -106,7 +106,6 @@ namespace LorriLix.Tests
             try
             {
                 Assert.Equal(date.ToLocalTime(), ThroughProxy(((IPEndPoint)proxy.LocalEndpoint).Port));
-                answer.Wait();
             }
             finally
             {
@@ -186,7 +185,7 @@ namespace LorriLix.Tests
             using (Ui.CloseDialogs(captions))
             {
                 owner.Show();
-                var other = new Thread(() => CommonTools.ShowMessageError(owner, "device lost", "Device"));
+                var other = new Thread(() => CommonTools.ShowMessageError(owner, "device lost", "Device")) { IsBackground = true };
                 other.Start();
                 Ui.WaitFor(() => !other.IsAlive);
             }

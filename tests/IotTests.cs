@@ -23,7 +23,7 @@ namespace LorriLix.Tests
             Assert.Equal("T-7", (string)json["testNumber"]);
             Assert.Equal("COMPLETE", (string)json["workOrderState"]);
             Assert.Equal(2, json["brakeTestResult"].Count());
-            Assert.Empty(new[] { "WorkOrderState", "ObdTestResult", "EmissionsTestResult" }.Where(name => json[name] != null));
+            Assert.Equal(new[] { "siteNumber", "testNumber", "Vehicle", "brakeTestResult", "workOrderState" }, json.Properties().Select(p => p.Name));
         }
 
         [Fact]
