@@ -11,7 +11,7 @@ namespace LorriLix.Tests
 {
     public class FirmwareTests
     {
-        private static readonly CodeBlock[] Blocks = { new CodeBlock(0xF000, 300, 1), new CodeBlock(0xFFE0, 32, 9) };
+        private static readonly CodeSpaceBlock[] Blocks = { Clf.Block(0xF000, 300, 1), Clf.Block(0xFFE0, 32, 9) };
 
         [Fact]
         public void UpdateFlashesEveryBlockIntoTheDevice()

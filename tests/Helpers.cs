@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using BrakeCheckConnected;
+using BrakeCheckConnected.EvsarenCommon;
 using Microsoft.Win32;
 using Xunit;
 
@@ -18,7 +19,7 @@ namespace LorriLix.Tests
     /// </summary>
     public static class Clf
     {
-        public static byte[] Make(string product, uint[] key, params CodeBlock[] blocks)
+        public static byte[] Make(string product, uint[] key, params CodeSpaceBlock[] blocks)
         {
             var records = new List<byte>();
             foreach (var block in blocks)
@@ -48,6 +49,14 @@ namespace LorriLix.Tests
             return file.ToArray();
         }
 
+        /// <summary>
+        /// A block of code bytes made from the seed.
+        /// </summary>
+        public static CodeSpaceBlock Block(ushort addr, int length, int seed)
+        {
+            return new CodeSpaceBlock { Addr = addr, Code = Enumerable.Range(seed, length).Select(i => (byte)(i * 7)).ToArray() };
+        }
+
         public static void EncryptXtea(uint[] values, uint[] key)
         {
             const uint delta = 0x9E3779B9;
@@ -63,18 +72,6 @@ namespace LorriLix.Tests
                 values[i] = v0;
                 values[i + 1] = v1;
             }
-        }
-    }
-
-    public class CodeBlock
-    {
-        public ushort Addr;
-        public byte[] Code;
-
-        public CodeBlock(ushort addr, int length, int seed)
-        {
-            Addr = addr;
-            Code = Enumerable.Range(seed, length).Select(i => (byte)(i * 7)).ToArray();
         }
     }
 
