@@ -195,8 +195,9 @@ namespace BrakeCheckConnected
         {
             // Copies a fixed set of values from Software\<sub key>\Brakecheck Printer into the
             // vendor key, then deletes the old sub key tree. Missing source values become empty
-            // strings, except auto-connect, which becomes "False". Site number, topic in, MTS mode
-            // and COM port values are not copied.
+            // strings, except the flags, which get the defaults that LoadSettings reads ("False"
+            // for the log and auto-connect, "True" for notifications). Site number, topic in, MTS
+            // mode and COM port values are not copied.
             try
             {
                 var vendorKey = root.CreateSubKey(BM_REGISTRY_VENDOR);
@@ -221,7 +222,7 @@ namespace BrakeCheckConnected
                         newKey.SetValue(REGISTRY_SETTING_CLIENT_NO,
                             oldCurrentUser.GetValue(REGISTRY_SETTING_CLIENT_NO) ?? "");
                         newKey.SetValue(REGISTRY_SETTING_SAVE_LOG,
-                            oldCurrentUser.GetValue(REGISTRY_SETTING_SAVE_LOG) ?? "");
+                            oldCurrentUser.GetValue(REGISTRY_SETTING_SAVE_LOG) ?? "False");
                         newKey.SetValue(REGISTRY_SETTING_IOT_TOPIC_OUT,
                             oldCurrentUser.GetValue(REGISTRY_SETTING_IOT_TOPIC_OUT) ?? "");
                         newKey.SetValue(REGISTRY_SETTING_PRIVATE_KEY_PATH,
@@ -231,7 +232,7 @@ namespace BrakeCheckConnected
                         newKey.SetValue(REGISTRY_SETTING_IOT_PORT,
                             oldCurrentUser.GetValue(REGISTRY_SETTING_IOT_PORT) ?? "");
                         newKey.SetValue(REGISTRY_SETTING_SHOW_NOTIFICATION,
-                            oldCurrentUser.GetValue(REGISTRY_SETTING_SHOW_NOTIFICATION) ?? "");
+                            oldCurrentUser.GetValue(REGISTRY_SETTING_SHOW_NOTIFICATION) ?? "True");
                         newKey.SetValue(REGISTRY_SETTING_MTS_AUTO_CONNECT,
                             oldCurrentUser.GetValue(REGISTRY_SETTING_MTS_AUTO_CONNECT) ?? "False");
                     }
@@ -384,6 +385,10 @@ namespace BrakeCheckConnected
             {
                 RootCertificatePath = certRead.ToString();
             }
+            else
+            {
+                RootCertificatePath = string.Empty;
+            }
 
             // A missing value is created empty. An empty array together with a stored path then
             // triggers TransferCertificates.
@@ -411,6 +416,10 @@ namespace BrakeCheckConnected
             {
                 ClientCertificatePath = certRead.ToString();
             }
+            else
+            {
+                ClientCertificatePath = string.Empty;
+            }
 
             if (currentUser.GetValue(REGISTRY_SETTING_CLIENT_CERT) != null)
             {
@@ -423,7 +432,8 @@ namespace BrakeCheckConnected
             }
             else
             {
-                currentUser.SetValue(REGISTRY_SETTING_CLIENT_CERT, new byte[0],
+                ClientCertificateBytes = new byte[0];
+                currentUser.SetValue(REGISTRY_SETTING_CLIENT_CERT, ClientCertificateBytes,
                     RegistryValueKind.Binary);
             }
 
@@ -436,7 +446,8 @@ namespace BrakeCheckConnected
             }
             else
             {
-                currentUser.SetValue(REGISTRY_SETTING_PRIVATE_KEY, new byte[0],
+                PrivateKeyBytes = new byte[0];
+                currentUser.SetValue(REGISTRY_SETTING_PRIVATE_KEY, PrivateKeyBytes,
                     RegistryValueKind.Binary);
             }
 

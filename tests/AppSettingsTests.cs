@@ -53,6 +53,10 @@ namespace LorriLix.Tests
 
                 Assert.Equal(new object[] { "iot-endpoint.example", 8883, "mot/in/", "mot/out/", "2", true, false },
                     new object[] { settings.IotUrl, settings.IotPort, settings.TopicIn, settings.TopicOut, settings.ComPort, settings.ShowNotification, settings.RegistrySettingExist });
+
+                // A first run's settings, certificates and key still empty, save as they are.
+                settings.SaveSettings();
+                Assert.True(new AppSettings().RegistrySettingExist);
             }
         }
 
@@ -99,6 +103,20 @@ namespace LorriLix.Tests
                 Assert.Equal(new object[] { "/srv/old", "client-3", true, false, "old.example", 8884, "mot/out/3", false },
                     new object[] { settings.OutputPath, settings.ClientId, settings.SaveToLog, settings.ShowNotification, settings.IotUrl, settings.IotPort, settings.TopicOut, settings.AutoConnect });
                 Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\LorriLix"));
+            }
+        }
+
+        [Fact]
+        public void OldKeyWithoutTheFlagsGivesTheirDefaults()
+        {
+            using (new RegistrySandbox())
+            {
+                using (var old = Registry.CurrentUser.CreateSubKey(@"Software\LorriLix\Brakecheck Printer"))
+                    old.SetValue("outputpath", "/srv/old");
+
+                var settings = new AppSettings();
+
+                Assert.Equal(new object[] { "/srv/old", false, true }, new object[] { settings.OutputPath, settings.SaveToLog, settings.ShowNotification });
             }
         }
 

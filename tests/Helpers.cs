@@ -188,15 +188,11 @@ namespace LorriLix.Tests
         }
 
         /// <summary>
-        /// Settings as a new AppSettings reads them, with the values it may leave empty filled,
-        /// changed and saved.
+        /// Settings as a new AppSettings reads them, changed and saved.
         /// </summary>
         public static AppSettings Save(Action<AppSettings> change)
         {
-            var settings = new AppSettings
-            {
-                RootCertificatePath = "", ClientCertificatePath = "", ClientCertificateBytes = new byte[0], PrivateKeyBytes = new byte[0]
-            };
+            var settings = new AppSettings();
             change(settings);
             settings.SaveSettings();
             return settings;
