@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using BrakeCheckConnected;
@@ -75,16 +76,17 @@ namespace LorriLix.Tests
             {
                 Assert.Empty(Load(damaged, false));
                 Assert.Empty(Load(Clf.Make("TLL2", Program.FirmwareTeaKey, Blocks), false));
+                // Cut short by one XTEA block, the last record runs past the end.
+                Assert.Empty(Load(good.Take(good.Length - 8).ToArray(), false));
             }
-            Assert.Equal(new[] { "Error while loading CLF file", "Error while loading CLF file" }, captions);
+            Assert.Equal(Enumerable.Repeat("Error while loading CLF file", 3), captions);
         }
 
         private static CodeSpaceBlockCollection Load(byte[] file, bool expected = true)
         {
-            // A refused file also drops the blocks of an earlier load.
+            // A load, refused or not, drops the blocks of an earlier load.
             var collection = new CodeSpaceBlockCollection();
-            if (!expected)
-                collection.Add(new CodeSpaceBlock());
+            collection.Add(new CodeSpaceBlock { Code = new byte[0] });
             using (var reader = new BinaryReader(new MemoryStream(file)))
                 Assert.Equal(expected, collection.LoadMspTxt(reader, "TLL1", Program.FirmwareTeaKey));
             return collection;

@@ -103,7 +103,8 @@ namespace BrakeCheckConnected.EvsarenCommon
             }
 
             // Each record is a 2-byte big-endian address, a 2-byte big-endian length, then that
-            // many code bytes.
+            // many code bytes. They replace the blocks of an earlier load.
+            List.Clear();
             Int32 nextIndex = 0;
             while(nextIndex < bytesLeft)
             {
@@ -121,6 +122,13 @@ namespace BrakeCheckConnected.EvsarenCommon
                 // A record with address 0 and length 0 ends the block list.
                 if (block.Addr == 0 && length == 0)
                     break;
+                // A record that runs past the data comes from a damaged or wrongly keyed file.
+                if (nextIndex + length > bytesLeft)
+                {
+                    MessageBox.Show("The file is not a firmware file or it has errors", "Error while loading CLF file");
+                    Clear();
+                    return false;
+                }
                 block.Code = new Byte[length];
 
                 Array.Copy(array, nextIndex, block.Code, 0, length);
