@@ -37,6 +37,18 @@ namespace LorriLix.Tests
         }
 
         [Fact]
+        public void RepairImageIsFlashedBeforeTheUpdateOfA1023Device()
+        {
+            var repair = Clf.Block(0x1000, 64, 3);
+            using (var device = new StandIn("--version 1.0.23"))
+            using (var form = RunWithRepairFile(device, Clf.Make("TLL1", Program.FirmwareTeaKey, repair)))
+            {
+                Assert.Equal("100%", form.Controls["lblProgress"].Text);
+                AssertFlashed(device.Dump, repair);
+            }
+        }
+
+        [Fact]
         public void StartWithoutFirmwareSaysSo()
         {
             using (var form = Run(new TlpDevice(), "COM99", false))
@@ -116,10 +128,28 @@ namespace LorriLix.Tests
             return form;
         }
 
-        private static void AssertFlashed(string dump)
+        /// <summary>
+        /// Run, with the file that the dialog flashes first into a 1.0.23 device beside the
+        /// program.
+        /// </summary>
+        private static Form RunWithRepairFile(StandIn device, byte[] repairFile)
+        {
+            var file = Path.Combine(Application.StartupPath, "TLL1F0F23.CLF");
+            File.WriteAllBytes(file, repairFile);
+            try
+            {
+                return Run(new TlpDevice(), device.Port);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
+        private static void AssertFlashed(string dump, params CodeSpaceBlock[] more)
         {
             var flash = File.ReadAllBytes(dump);
-            foreach (var block in Blocks)
+            foreach (var block in Blocks.Concat(more))
             {
                 var written = new byte[block.Code.Length];
                 Array.Copy(flash, block.Addr, written, 0, written.Length);

@@ -4,7 +4,8 @@
 //   socat pty,raw,echo=0,link=COM2 EXEC:"mono bin/EvsarenStandIn.exe [options]"
 // Options: --bootloader (start in the bootloader, silent to detection), --version MAJOR.MINOR.BUILD
 // (the software version it reports, 1.0.24 unless given), --dump FILE (where reset writes the
-// 64 KiB flash image).
+// 64 KiB flash image). After a reset it runs its application only when the application's reset
+// vector (0xFFFE) is written; otherwise it stays in its bootloader.
 using System;
 using System.IO;
 using System.Text;
@@ -162,7 +163,7 @@ namespace EvsarenStandIn
                     File.WriteAllBytes(dumpFile, Flash);
                     Console.Error.WriteLine("Flash written to " + dumpFile);
                 }
-                inBootloader = false;
+                inBootloader = Flash[0xFFFE] == 0xFF && Flash[0xFFFF] == 0xFF;
                 Answer(command);
             }
         }
