@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using BrakeCheckConnected;
 using BrakeCheckConnected.EvsarenCommon;
@@ -37,6 +38,32 @@ namespace LorriLix.Tests
         }
 
         [Fact]
+        public void UpdateEndsWhenThePortWontOpenAgain()
+        {
+            using (var device = new StandIn("--bootloader"))
+            {
+                // The cable is pulled while the form waits for detection, and put back after
+                // the form has tried to open the port again at 38400.
+                var tlpDevice = new TlpDevice();
+                var unplug = new Thread(() =>
+                {
+                    Ui.WaitFor(() => tlpDevice.Online, pump: false);
+                    Thread.Sleep(300);
+                    File.Move(device.Port, device.Port + ".away");
+                    Thread.Sleep(3000);
+                    File.Move(device.Port + ".away", device.Port);
+                });
+                unplug.Start();
+                using (var form = Run(tlpDevice, device.Port))
+                {
+                    unplug.Join();
+                    Assert.Contains("  Can't open port", form.Controls["txtProgress"].Text);
+                    Assert.False(File.Exists(device.Dump));
+                }
+            }
+        }
+
+        [Fact]
         public void RepairImageIsFlashedBeforeTheUpdateOfA1023Device()
         {
             var repair = Clf.Block(0x1000, 64, 3);
@@ -46,6 +73,19 @@ namespace LorriLix.Tests
                 Assert.Equal("100%", form.Controls["lblProgress"].Text);
                 AssertFlashed(device.Dump, repair);
             }
+        }
+
+        [Fact]
+        public void DamagedRepairFileStopsTheUpdateBeforeAnyFlashing()
+        {
+            var captions = new List<string>();
+            using (var device = new StandIn("--version 1.0.23"))
+            {
+                using (Ui.CloseDialogs(captions))
+                using (RunWithRepairFile(device, Clf.Make("TLL1", Program.FirmwareTeaKey, Blocks).Concat(new byte[1]).ToArray()))
+                    Assert.False(File.Exists(device.Dump));
+            }
+            Assert.Equal(new[] { "Error while loading CLF file" }, captions);
         }
 
         [Fact]
@@ -123,7 +163,11 @@ namespace LorriLix.Tests
                     .SetValue(form, Load(File.ReadAllBytes(file)));
             }
             form.Show();
-            ((Button)form.Controls["btnStartUpdate"]).PerformClick();
+            var start = (Button)form.Controls["btnStartUpdate"];
+            start.PerformClick();
+            // A second press while the update runs is ignored.
+            if (!form.Controls["btnExit"].Enabled)
+                start.PerformClick();
             Ui.WaitFor(() => form.Controls["btnExit"].Enabled);
             return form;
         }

@@ -135,15 +135,16 @@ namespace LorriLix.Tests
     public static class Ui
     {
         /// <summary>
-        /// Handles this thread's window messages until the condition holds.
+        /// Handles this thread's window messages, unless told not to, until the condition holds.
         /// </summary>
-        public static void WaitFor(Func<bool> condition, int seconds = 60)
+        public static void WaitFor(Func<bool> condition, int seconds = 60, bool pump = true)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!condition())
             {
                 Assert.True(DateTime.Now < end, "Timed out");
-                Application.DoEvents();
+                if (pump)
+                    Application.DoEvents();
                 Thread.Sleep(10);
             }
         }

@@ -106,6 +106,10 @@ namespace BrakeCheckConnected.EvsarenCommon
 
         private void BtnStartUpdate_Click(Object sender, System.EventArgs e)
         {
+            // A press while an update runs is ignored, so the running update keeps the port.
+            if(updateThread != null && updateThread.IsAlive)
+                return;
+
             // Exit stays disabled while the update runs. Every early return below enables it
             // again.
             btnExit.Enabled = false;
@@ -159,6 +163,8 @@ namespace BrakeCheckConnected.EvsarenCommon
             {
                 target.StopPacketBridging();
                 target.Close();
+                target.BinaryMode = targetOriginalBinaryMode;
+                target.Settings.BaudRate = targetNormalBaudRate;
                 btnExit.Enabled = true;
                 return;
             }
@@ -252,14 +258,16 @@ namespace BrakeCheckConnected.EvsarenCommon
                 // Check and if required, set bootloader speed to 38400
                 if(target.Settings.BaudRate != 38400)
                 {
-                    // The baud rate is changed only while the port is closed. Both loops spin
-                    // until the port reports the expected state.
+                    // The baud rate is changed only while the port is closed. The loop spins
+                    // until the port reports it closed; a port that won't open again ends the
+                    // attempt.
                     target.Close();
                     while(target.Online){};
                     target.Settings.BaudRate = 38400;
-                    while(!target.Online)
+                    if(!target.Open())
                     {
-                        target.Open();
+                        txtProgress.Text += "  Can't open port " + port + ", it doesn't exist or something else is using it.\r\n";
+                        return false;
                     }
         
                     txtProgress.Text += "  Changed to 38400\r\n";
@@ -304,9 +312,11 @@ namespace BrakeCheckConnected.EvsarenCommon
                 target.Close();
                 while(target.Online){};
                 target.Settings.BaudRate = 38400;
-                while(!target.Online)
+                if(!target.Open())
                 {
-                    target.Open();
+                    txtProgress.Text += "  Can't open port " + port + ", it doesn't exist or something else is using it.\r\n";
+                    target.BinaryMode = originalMode;
+                    return false;
                 }
         
                 txtProgress.Text += "  Changed to 38400\r\n";
@@ -377,7 +387,11 @@ namespace BrakeCheckConnected.EvsarenCommon
 
             // Load firmware bytes
             CodeSpaceBlockCollection codeSpaceAlternativeFirmware = new CodeSpaceBlockCollection();
-            codeSpaceAlternativeFirmware.LoadMspTxt(binReader, firmwareFileIdentifier, firmwareTeaKey);
+            if(!codeSpaceAlternativeFirmware.LoadMspTxt(binReader, firmwareFileIdentifier, firmwareTeaKey))
+            {
+                binReader.Close();
+                return false;
+            }
             binReader.Close();
 
             // Perform 38400 fix
@@ -651,7 +665,7 @@ namespace BrakeCheckConnected.EvsarenCommon
                     msp430F149Sectors[i].StartAddr = 0x1100;
                     msp430F149Sectors[i].EndAddr = 0x11ff;
                     msp430F149Sectors[i].ErasedThisUpdate = false;
-                    msp430F149Sectors[i].Size = (ushort)(msp430F149Sectors[i].EndAddr - msp430F149Sectors[i].StartAddr);
+                    msp430F149Sectors[i].Size = (ushort)(msp430F149Sectors[i].EndAddr - msp430F149Sectors[i].StartAddr + 1);
                     msp430F149Sectors[i].NameString = "119: 0x1100 - 0x11FF (256)";
                 }
                 else if(i == 120)
@@ -659,7 +673,7 @@ namespace BrakeCheckConnected.EvsarenCommon
                     msp430F149Sectors[i].StartAddr = 0x1080;
                     msp430F149Sectors[i].EndAddr = 0x10ff;
                     msp430F149Sectors[i].ErasedThisUpdate = false;
-                    msp430F149Sectors[i].Size = (ushort)(msp430F149Sectors[i].EndAddr - msp430F149Sectors[i].StartAddr);
+                    msp430F149Sectors[i].Size = (ushort)(msp430F149Sectors[i].EndAddr - msp430F149Sectors[i].StartAddr + 1);
                     msp430F149Sectors[i].NameString = "A: 0x1080 - 0x10FF (128)";
                 }
                 else if(i == 121)
@@ -667,7 +681,7 @@ namespace BrakeCheckConnected.EvsarenCommon
                     msp430F149Sectors[i].StartAddr = 0x1000;
                     msp430F149Sectors[i].EndAddr = 0x107f;
                     msp430F149Sectors[i].ErasedThisUpdate = false;
-                    msp430F149Sectors[i].Size = (ushort)(msp430F149Sectors[i].EndAddr - msp430F149Sectors[i].StartAddr);
+                    msp430F149Sectors[i].Size = (ushort)(msp430F149Sectors[i].EndAddr - msp430F149Sectors[i].StartAddr + 1);
                     msp430F149Sectors[i].NameString = "B: 0x1000 - 0x107F (128)";
                 }
             }

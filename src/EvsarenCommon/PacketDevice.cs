@@ -11,7 +11,7 @@ namespace BrakeCheckConnected.EvsarenCommon
     /// checksum byte that makes payload and checksum sum to 0 modulo 256. With BinaryMode the
     /// frame goes out as 0x02 followed by the frame bytes; without, as ':', the frame in hex
     /// digits and CR. Answers come in the same framing and repeat the command byte; a refusal
-    /// answers 0.
+    /// answers 0. A closed port sends nothing and gets no answer.
     /// </summary>
     public class PacketDevice
     {
@@ -74,6 +74,10 @@ namespace BrakeCheckConnected.EvsarenCommon
         /// </summary>
         public bool Detect()
         {
+            if (!Online)
+            {
+                return false;
+            }
             ClearPackets();
             Settings.Write("?\r");
             try
@@ -166,6 +170,10 @@ namespace BrakeCheckConnected.EvsarenCommon
 
         public void SendPacket(byte[] payload)
         {
+            if (!Online)
+            {
+                return;
+            }
             var frame = new byte[payload.Length + 2];
             byte sum = 0;
             frame[0] = (byte)payload.Length;
@@ -193,6 +201,10 @@ namespace BrakeCheckConnected.EvsarenCommon
         /// </summary>
         private byte[] Request(params byte[] payload)
         {
+            if (!Online)
+            {
+                return null;
+            }
             SendPacket(payload);
             try
             {
