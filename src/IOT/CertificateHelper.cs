@@ -54,7 +54,8 @@ namespace BrakeCheckConnected.IOT
             MemoryStream ms = new MemoryStream();
             store.Save(ms, new char[0], new SecureRandom());
 
-            return new X509Certificate2(ms.ToArray()) {FriendlyName = FriendlyName };
+            // The key is persisted, so a copy put in a certificate store keeps a usable private key.
+            return new X509Certificate2(ms.ToArray(), (string)null, X509KeyStorageFlags.PersistKeySet) {FriendlyName = FriendlyName };
         }
         public static System.Security.Cryptography.X509Certificates.X509Certificate2 GetPKCS12CertificateBinary(byte[] CertificateFileName, byte[] PrivateKeyFileName, string FriendlyName)
         {
@@ -81,7 +82,7 @@ namespace BrakeCheckConnected.IOT
             MemoryStream ms = new MemoryStream();
             store.Save(ms, new char[0], new SecureRandom());
             
-            return new X509Certificate2(ms.ToArray()) { FriendlyName = FriendlyName };
+            return new X509Certificate2(ms.ToArray(), (string)null, X509KeyStorageFlags.PersistKeySet) { FriendlyName = FriendlyName };
         }        
         public static void SaveCertificateToCertificateStore(System.Security.Cryptography.X509Certificates.X509Certificate2 Certificate)
         {
