@@ -337,9 +337,13 @@ namespace BrakeCheckConnected
                 TransferKeys(subKey);
             }
 
+            currentUser?.Close();
+            vendorKey?.Close();
+
             // CreateSubKey opens with write access, which the SetValue calls in LoadSettings and
             // SaveSettings need.
             var vendorKey1 = subKey.CreateSubKey(BM_REGISTRY_VENDOR);
+            subKey.Close();
 
             if (vendorKey1 == null)
             {
@@ -347,6 +351,7 @@ namespace BrakeCheckConnected
             }
 
             subKey = vendorKey1.CreateSubKey(BM_REGISTRY_SUB_KEY);
+            vendorKey1.Close();
 
             if (subKey == null)
             {
@@ -540,6 +545,7 @@ namespace BrakeCheckConnected
                 ComPort = "2";
             }
 
+            currentUser.Close();
             return true;
         }
 

@@ -196,7 +196,10 @@ namespace BrakeCheckConnected
             {
                 // This error goes to CurrentLog only. The fallback line below goes through
                 // WriteToLog.
-                CurrentLog.Add("Server access. Error " + e.Message);
+                lock (LockString)
+                {
+                    CurrentLog.Add("Server access. Error " + e.Message);
+                }
             }
 
             WriteToLog("Server date not available. reverting to PC's date");
@@ -240,17 +243,19 @@ namespace BrakeCheckConnected
                     }
 
                     // One file per local day, for example Daily_240131.log, opened for append.
-                    var fs = System.IO.File.Open(outputFolder + $"\\Daily_{DateTime.Now:yyMMdd}.log", FileMode.Append);
-                    var outfile = new StreamWriter(fs) {AutoFlush = true};
-
-                    outfile.WriteLine(data);
-                    outfile.Close();
-                    fs.Close();
+                    using (var fs = System.IO.File.Open(outputFolder + $"\\Daily_{DateTime.Now:yyMMdd}.log", FileMode.Append))
+                    using (var outfile = new StreamWriter(fs) {AutoFlush = true})
+                    {
+                        outfile.WriteLine(data);
+                    }
                 }
             }
             catch (Exception e)
             {
-                CurrentLog.Add("Could not log to file. Error " + e.Message);
+                lock (LockString)
+                {
+                    CurrentLog.Add("Could not log to file. Error " + e.Message);
+                }
             }
 
             // Runs after every call, outside the lock. It scans only the executable's folder.

@@ -47,7 +47,7 @@ namespace BrakeCheckConnected.Common
                         String descr = port["Caption"].ToString();
                         if (descr.ToLower().Contains("usb"))
                         {
-                            string resDesc = descr.Substring(descr.IndexOf("(") + 1, descr.Length - descr.IndexOf("(") - 2);
+                            string resDesc = descr.Substring(descr.LastIndexOf("(") + 1, descr.Length - descr.LastIndexOf("(") - 2);
                             ports.Add(resDesc);
                         }
                     }
