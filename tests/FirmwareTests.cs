@@ -42,13 +42,12 @@ namespace LorriLix.Tests
         {
             using (var device = new StandIn("--bootloader"))
             {
-                // The cable is pulled while the form waits for detection, and put back after
-                // the form has tried to open the port again at 38400.
+                // The cable is pulled once the port is open, while the form waits for detection,
+                // and put back after the form has tried to open the port again at 38400.
                 var tlpDevice = new TlpDevice();
                 var unplug = new Thread(() =>
                 {
                     Ui.WaitFor(() => tlpDevice.Online, pump: false);
-                    Thread.Sleep(300);
                     File.Move(device.Port, device.Port + ".away");
                     Thread.Sleep(3000);
                     File.Move(device.Port + ".away", device.Port);
