@@ -282,27 +282,27 @@ namespace BrakeCheckConnected
 
                 if (root.GetValue(REGISTRY_SETTING_ROOT_CERT_PATH) != null)
                 {
-                    using (StreamReader outfile = new StreamReader(root.GetValue(REGISTRY_SETTING_ROOT_CERT_PATH).ToString()))
+                    using (StreamReader infile = new StreamReader(root.GetValue(REGISTRY_SETTING_ROOT_CERT_PATH).ToString()))
                     {
-                        RootCertificateBytes = Encoding.ASCII.GetBytes(outfile.ReadToEnd());
+                        RootCertificateBytes = Encoding.ASCII.GetBytes(infile.ReadToEnd());
                         root.SetValue(REGISTRY_SETTING_ROOT_CERT, RootCertificateBytes, RegistryValueKind.Binary);
                     }
                 }
 
                 if (root.GetValue(REGISTRY_SETTING_CLIENT_CERT_PATH) != null)
                 {
-                    using (StreamReader outfile = new StreamReader(root.GetValue(REGISTRY_SETTING_CLIENT_CERT_PATH).ToString()))
+                    using (StreamReader infile = new StreamReader(root.GetValue(REGISTRY_SETTING_CLIENT_CERT_PATH).ToString()))
                     {
-                        ClientCertificateBytes = Encoding.ASCII.GetBytes(outfile.ReadToEnd());
+                        ClientCertificateBytes = Encoding.ASCII.GetBytes(infile.ReadToEnd());
                         root.SetValue(REGISTRY_SETTING_CLIENT_CERT, ClientCertificateBytes, RegistryValueKind.Binary);
                     }
                 }
 
                 if (root.GetValue(REGISTRY_SETTING_PRIVATE_KEY_PATH) != null)
                 {
-                    using (StreamReader outfile = new StreamReader(root.GetValue(REGISTRY_SETTING_PRIVATE_KEY_PATH).ToString()))
+                    using (StreamReader infile = new StreamReader(root.GetValue(REGISTRY_SETTING_PRIVATE_KEY_PATH).ToString()))
                     {
-                        PrivateKeyBytes = Encoding.ASCII.GetBytes(outfile.ReadToEnd());
+                        PrivateKeyBytes = Encoding.ASCII.GetBytes(infile.ReadToEnd());
                         root.SetValue(REGISTRY_SETTING_PRIVATE_KEY, PrivateKeyBytes, RegistryValueKind.Binary);
                     }
                 }
@@ -342,16 +342,16 @@ namespace BrakeCheckConnected
 
             // CreateSubKey opens with write access, which the SetValue calls in LoadSettings and
             // SaveSettings need.
-            var vendorKey1 = subKey.CreateSubKey(BM_REGISTRY_VENDOR);
+            var writableVendorKey = subKey.CreateSubKey(BM_REGISTRY_VENDOR);
             subKey.Close();
 
-            if (vendorKey1 == null)
+            if (writableVendorKey == null)
             {
                 throw new KeyNotFoundException("Unable to access vendor registry key");
             }
 
-            subKey = vendorKey1.CreateSubKey(BM_REGISTRY_SUB_KEY);
-            vendorKey1.Close();
+            subKey = writableVendorKey.CreateSubKey(BM_REGISTRY_SUB_KEY);
+            writableVendorKey.Close();
 
             if (subKey == null)
             {
@@ -476,14 +476,14 @@ namespace BrakeCheckConnected
             
             // bool.Parse accepts only "True" or "False" in any case. Any other stored text,
             // including an empty string, throws out of the constructor.
-            var usePdfRead = currentUser.GetValue(REGISTRY_SETTING_SAVE_LOG, "False");
-            SaveToLog = bool.Parse(usePdfRead.ToString());
+            var flagRead = currentUser.GetValue(REGISTRY_SETTING_SAVE_LOG, "False");
+            SaveToLog = bool.Parse(flagRead.ToString());
 
-            usePdfRead = currentUser.GetValue(REGISTRY_SETTING_SHOW_NOTIFICATION, "True");
-            ShowNotification = bool.Parse(usePdfRead.ToString());
+            flagRead = currentUser.GetValue(REGISTRY_SETTING_SHOW_NOTIFICATION, "True");
+            ShowNotification = bool.Parse(flagRead.ToString());
 
-            usePdfRead = currentUser.GetValue(REGISTRY_SETTING_MTS_MODE, "True");
-            UseMtsOnly = bool.Parse(usePdfRead.ToString());
+            flagRead = currentUser.GetValue(REGISTRY_SETTING_MTS_MODE, "True");
+            UseMtsOnly = bool.Parse(flagRead.ToString());
 
             var urlRead = currentUser.GetValue(REGISTRY_SETTING_URL, IOT_DEFAULT_URL);
 
@@ -525,8 +525,8 @@ namespace BrakeCheckConnected
                 TopicOut = "mot/out/";
             }
 
-            usePdfRead = currentUser.GetValue(REGISTRY_SETTING_MTS_AUTO_CONNECT, "False");
-            AutoConnect = bool.Parse(usePdfRead.ToString());
+            flagRead = currentUser.GetValue(REGISTRY_SETTING_MTS_AUTO_CONNECT, "False");
+            AutoConnect = bool.Parse(flagRead.ToString());
 
 
 
@@ -534,8 +534,8 @@ namespace BrakeCheckConnected
             // InvalidCastException. Values written by SaveSettings are strings.
             RegistrySettingExist = (string)currentUser.GetValue(REGISTRY_SETTING_COMPORT_AUTOSCAN, "99") != "99";
 
-            usePdfRead = currentUser.GetValue(REGISTRY_SETTING_COMPORT_AUTOSCAN, "True");
-            ComPortAutoscan = bool.Parse(usePdfRead.ToString());
+            flagRead = currentUser.GetValue(REGISTRY_SETTING_COMPORT_AUTOSCAN, "True");
+            ComPortAutoscan = bool.Parse(flagRead.ToString());
 
             // The port number is kept as text; "2" is used when it is missing or empty.
             ComPort = currentUser.GetValue(REGISTRY_SETTING_COMPORT, "2")?.ToString();
