@@ -70,7 +70,7 @@ namespace BrakeCheckConnected
             {
                 if (currentSettings != null)
                 {
-                    return currentSettings?.OutputPath;
+                    return currentSettings.OutputPath;
                 }
 
                 try
@@ -130,14 +130,7 @@ namespace BrakeCheckConnected
                 builder.Append("\n\nError Details: \n" + error);
             }
 
-            if (owner != null)
-            {
-                MessageBox.Show(owner, builder.ToString(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
-            else
-            {
-                MessageBox.Show(owner, builder.ToString(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
-            }
+            MessageBox.Show(owner, builder.ToString(), caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
 
             // MessageBox.Show is modal, so this line is logged only after the user closes the box.
             WriteToLog(builder.ToString());

@@ -39,10 +39,9 @@ namespace BrakeCheckConnected.Common
             {
                  using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_PnPEntity WHERE Caption like '%(COM%'"))
                 {
-                    string[] portnames = SerialPort.GetPortNames();
-                    var ports11 = searcher.Get();
+                    var portEntities = searcher.Get();
                     ports.Clear();
-                    foreach (var port in ports11)
+                    foreach (var port in portEntities)
                     {
                         String descr = port["Caption"].ToString();
                         if (descr.ToLower().Contains("usb"))

@@ -6,7 +6,7 @@ namespace BrakeCheckConnected.Common
 {
     public static class CommonTools
     {
-        private delegate void ShowMessageDelegate(Form o, string e, string c);
+        private delegate void ShowMessageDelegate(Form owner, string message, string caption);
 
         public static void ShowMessageError(string message, string caption)
         {
