@@ -366,10 +366,10 @@ namespace BrakeCheckConnected.EvsarenCommon
                 return true;
 
             // Open file
-            FileStream pFP;
+            FileStream firmwareStream;
             try
             {
-                pFP = File.Open(correctFirmware, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+                firmwareStream = File.Open(correctFirmware, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             }
             catch(FileNotFoundException)
             {
@@ -383,7 +383,7 @@ namespace BrakeCheckConnected.EvsarenCommon
                 btnExit.Enabled = true;
                 return false; 
             }
-            BinaryReader binReader = new BinaryReader(pFP);
+            BinaryReader binReader = new BinaryReader(firmwareStream);
 
             // Load firmware bytes
             CodeSpaceBlockCollection codeSpaceAlternativeFirmware = new CodeSpaceBlockCollection();
@@ -580,7 +580,7 @@ namespace BrakeCheckConnected.EvsarenCommon
             // Decimal division keeps the fraction so the percentage is not truncated to 0. For
             // example, 640 of 2560 bytes shows 25%. This is only called after a write, so Maximum
             // is nonzero here.
-            lblProgress.Text = String.Format("{0:d}%", (int)(((decimal)progUpdate.Value / (decimal)progUpdate.Maximum) * 100));
+            lblProgress.Text = String.Format("{0:d}%", (int)(((decimal)progUpdate.Value / progUpdate.Maximum) * 100));
             this.Refresh();
         }
 
@@ -611,11 +611,11 @@ namespace BrakeCheckConnected.EvsarenCommon
         }
 
         /// <summary>
-        /// Tries the erase up to 10 times. The sector is marked erased only on success.
+        /// Tries the erase up to pRetries times. The sector is marked erased only on success.
         /// </summary>
         private bool FirmwareUpdaterEraseSector(uint pSector, uint pRetries)
         {
-            for(int retries = 0; retries < 10; retries++)
+            for(int retries = 0; retries < pRetries; retries++)
             {
                 if(target.BootloaderEraseSector(msp430F149Sectors[pSector].StartAddr))
                 {
