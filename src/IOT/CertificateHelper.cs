@@ -57,18 +57,18 @@ namespace BrakeCheckConnected.IOT
             // The key is persisted, so a copy put in a certificate store keeps a usable private key.
             return new X509Certificate2(ms.ToArray(), (string)null, X509KeyStorageFlags.PersistKeySet) {FriendlyName = FriendlyName };
         }
-        public static System.Security.Cryptography.X509Certificates.X509Certificate2 GetPKCS12CertificateBinary(byte[] CertificateFileName, byte[] PrivateKeyFileName, string FriendlyName)
+        public static System.Security.Cryptography.X509Certificates.X509Certificate2 GetPKCS12CertificateBinary(byte[] CertificateBytes, byte[] PrivateKeyBytes, string FriendlyName)
         {
             AsymmetricCipherKeyPair keyPair = null;
             Org.BouncyCastle.X509.X509Certificate myCert;
             X509Certificate2 myCert2 = new X509Certificate2();
 
-            myCert2.Import(CertificateFileName);
+            myCert2.Import(CertificateBytes);
             myCert = DotNetUtilities.FromX509Certificate(myCert2);
 
             var certEntry = new X509CertificateEntry(myCert);
 
-            using (StreamReader sr = new StreamReader(new MemoryStream(PrivateKeyFileName)))
+            using (StreamReader sr = new StreamReader(new MemoryStream(PrivateKeyBytes)))
             {
                 keyPair = (AsymmetricCipherKeyPair)new PemReader(sr).ReadObject();
             }
